@@ -186,8 +186,11 @@ namespace GALMEDOR
 				{
 					Version = Device.Firmware;
 					var version = Version;
-					Report(() => Delegate.LooperVersionRefresh(version));
-					Report(() => Delegate.LooperIsConnected(this));
+					Report(() =>
+					{
+						Delegate.LooperVersionRefresh(version);
+						Delegate.LooperIsConnected(this);
+					});
 				}
 				else
 				{
