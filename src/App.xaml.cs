@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace GALMEDOR
+{
+	public partial class App: Application
+	{
+	}
+}
