@@ -14,7 +14,7 @@ namespace GALMEDOR
 	/// </summary>
 	public class GALMEDOR1440
 	{
-		public const byte SLOTS = 20;
+		const byte SLOTS = 20;
 		const int CHUNK = 64 * 1024;
 		const int WATCHINTERVAL = 250;
 
@@ -79,7 +79,6 @@ namespace GALMEDOR
 
 		public void ImportLoops(List<byte> numbers, Action<uint, byte> progress, Action<Wave, byte> partialCompletion, Action<uint> completion)
 		{
-			numbers = new List<byte>(numbers);
 			uint accumulated = 0;
 			Transfer(() =>
 			{
@@ -97,11 +96,10 @@ namespace GALMEDOR
 
 		public void ExportLoops(Dictionary<byte, ExportInfo> loops, Action<uint, byte> progress, Action<uint, byte> partialCompletion, Action<uint> completion)
 		{
-			var queue = new List<ExportInfo>(loops.Values);
 			uint accumulated = 0;
 			Transfer(() =>
 			{
-				foreach (var info in queue)
+				foreach (var info in loops.Values)
 				{
 					var before = accumulated;
 					using (var file = File.OpenRead(info.Source.LocalPath))
@@ -117,7 +115,6 @@ namespace GALMEDOR
 
 		public void EraseLoops(List<byte> numbers, Action<uint> completion)
 		{
-			numbers = new List<byte>(numbers);
 			uint erased = 0;
 			Transfer(() =>
 			{
@@ -135,9 +132,9 @@ namespace GALMEDOR
 			Transfer(() =>
 			{
 				Device.Flash(data.Bytes);
-				Version = Device.Firmware;
+				var version = Version = Device.Firmware;
 				success = true;
-				Report(() => Delegate.LooperVersionRefresh(Version));
+				Report(() => Delegate.LooperVersionRefresh(version));
 			}, () => completion(success));
 		}
 
@@ -184,8 +181,7 @@ namespace GALMEDOR
 				Disconnected = !present;
 				if (present)
 				{
-					Version = Device.Firmware;
-					var version = Version;
+					var version = Version = Device.Firmware;
 					Report(() =>
 					{
 						Delegate.LooperVersionRefresh(version);
