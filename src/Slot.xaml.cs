@@ -65,6 +65,14 @@ namespace GALMEDOR
 				if (name == null)
 				{
 					Context = value.StartsWith("Export") ? SlotContext.Export : SlotContext.Import;
+					var import = Context == SlotContext.Import;
+					Checkbox.Visibility = import ? Visibility.Visible : Visibility.Collapsed;
+					ChooseButton.Visibility = import ? Visibility.Collapsed : Visibility.Visible;
+					AllowDrop = !import;
+					if (!import)
+					{
+						Field.SetEditable(false);
+					}
 					Sync();
 				}
 				name = value;
@@ -73,20 +81,12 @@ namespace GALMEDOR
 
 		public void Sync()
 		{
-			var import = Context == SlotContext.Import;
-			Checkbox.Visibility = import ? Visibility.Visible : Visibility.Collapsed;
 			Checkbox.IsEnabled = occupied;
 			Checkbox.IsChecked = selected;
-			Background = import && selected ? SystemColors.InactiveSelectionHighlightBrush : Brushes.Transparent;
+			Background = Context == SlotContext.Import && selected ? SystemColors.InactiveSelectionHighlightBrush : Brushes.Transparent;
 			Field.Foreground = occupied ? SystemColors.ControlTextBrush : SystemColors.GrayTextBrush;
-			AllowDrop = !import;
-			ChooseButton.Visibility = import ? Visibility.Collapsed : Visibility.Visible;
 			RemoveButton.Visibility = exporting == null ? Visibility.Collapsed : Visibility.Visible;
 			ExportName.Text = exporting?.LastPathComponent();
-			if (!import)
-			{
-				Field.SetEditable(false);
-			}
 		}
 
 		void Checkbox_Click(object sender, RoutedEventArgs e)
