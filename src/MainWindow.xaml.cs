@@ -200,6 +200,7 @@ namespace GALMEDOR
 								slot.Samples = loop.Samples;
 								slot.Bytes = loop.Bytes;
 								slot.AlignedBytes = loop.AlignedBytes;
+								slot.State = SlotState.Occupied;
 							}
 						}
 						foreach (var slot in ExportSlots)
@@ -217,6 +218,7 @@ namespace GALMEDOR
 								slot.Samples = loop.Samples;
 								slot.Bytes = loop.Bytes;
 								slot.AlignedBytes = loop.AlignedBytes;
+								slot.State = SlotState.Occupied;
 							}
 						}
 						SetMeterValueAndCaption(ExistingAndTeedUpExportSamples());
@@ -531,6 +533,13 @@ namespace GALMEDOR
 						// Reaching capacity exactly is also refused.
 						if (samples >= MAXSAMPLES)
 						{
+							try
+							{
+								File.Delete(file);
+							}
+							catch (Exception)
+							{
+							}
 							MessageBox.Show("This file is too large for the available space on your 1440.", "", MessageBoxButton.OK);
 							return;
 						}
@@ -539,6 +548,7 @@ namespace GALMEDOR
 						slot.Exporting = url;
 						if (SelectedExportSlots.ContainsKey((byte)slot.Number))
 						{
+							ExportAboutToBeRemoved(slot);
 							SelectedExportSlots.Remove((byte)slot.Number);
 						}
 						// Any earlier queued file for this slot is replaced, so at most one export
@@ -860,12 +870,9 @@ namespace GALMEDOR
 				var slot = pair.Value;
 				if (slot == null)
 					return;
-				// Each queued size has the 44-byte WAV header taken off, giving progress in audio
-				// bytes.
-				if (slot.Bytes >= 44)
-				{
-					total += (slot.Bytes - 44);
-				}
+				// Each queued size already has the 44-byte WAV header taken off, giving progress in
+				// audio bytes.
+				total += slot.Bytes;
 				if (!warn)
 				{
 					if (slot.Occupied)
