@@ -408,7 +408,7 @@ namespace GALMEDOR
 					}
 					// The pending size is counted as one sample per 6 bytes of audio data, the
 					// same ratio used when a file is dropped.
-					samples.Add(info.Destination, info.Bytes / 6);
+					samples.Add(info.Destination, info.Bytes / Loop1440.FRAMEBYTES);
 				}
 
 				uint total = 0;
@@ -449,7 +449,7 @@ namespace GALMEDOR
 					{
 						samples.Remove(info.Destination);
 					}
-					samples.Add(info.Destination, info.Bytes / 6);
+					samples.Add(info.Destination, info.Bytes / Loop1440.FRAMEBYTES);
 				}
 				// The proposed value replaces any existing or queued count for this slot, so
 				// dropping twice onto one slot is not counted twice.
@@ -475,7 +475,7 @@ namespace GALMEDOR
 				samples = Math.Min(Math.Max(0, samples), MAXSAMPLES);
 				// Remaining whole seconds, with the fraction dropped. For example, 62000000
 				// samples used leaves 1504000 / 44100 = 34 seconds.
-				uint seconds = ((MAXSAMPLES - samples) / 44100);
+				uint seconds = ((MAXSAMPLES - samples) / Wave.RATE);
 				// The bar turns red at one minute or less left, orange at four minutes or less,
 				// and green otherwise.
 				var bar = seconds <= 60.0 ? Cache.MeterBarRed : seconds <= 240.0 ? Cache.MeterBarOrange : Cache.MeterBarGreen;
@@ -483,7 +483,7 @@ namespace GALMEDOR
 				seconds -= minutes * 60;
 				// The bar is the used fraction of the track's 240 pixels. Half full (31752000
 				// samples) gives 120 pixels.
-				var width = ((double)samples / 63504000.0) * METERMAX;
+				var width = ((double)samples / MAXSAMPLES) * METERMAX;
 				Meter.Source = bar;
 				Meter.Width = width;
 				MeterCaption.Content = $"Space remaining: {minutes} min, {seconds} sec";
@@ -529,7 +529,7 @@ namespace GALMEDOR
 
 						// Checked with the new file in place, so a rejected drop leaves the queue
 						// and the meter as they were.
-						uint samples = this.ExistingAndTeedUpExportSamples(info.Bytes / 6, (byte)slot.Number);
+						uint samples = this.ExistingAndTeedUpExportSamples(info.Bytes / Loop1440.FRAMEBYTES, (byte)slot.Number);
 						// Reaching capacity exactly is also refused.
 						if (samples >= MAXSAMPLES)
 						{
