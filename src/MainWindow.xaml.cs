@@ -260,7 +260,7 @@ namespace GALMEDOR
 					else
 					{
 						slot.Occupied = true;
-						slot.Selected = selection.Contains((byte)slot.Number) ? true : false;
+						slot.Selected = selection.Contains((byte)slot.Number);
 						slot.Samples = loop.Samples;
 						slot.Bytes = loop.Bytes;
 						slot.AlignedBytes = loop.AlignedBytes;
@@ -299,7 +299,7 @@ namespace GALMEDOR
 					else
 					{
 						slot.Occupied = true;
-						slot.Selected = selection.Contains((byte)slot.Number) ? true : false;
+						slot.Selected = selection.Contains((byte)slot.Number);
 						slot.Field.Text = slot.DefaultName;
 						slot.Samples = loop.Samples;
 						slot.Bytes = loop.Bytes;
@@ -414,8 +414,7 @@ namespace GALMEDOR
 				uint total = 0;
 				foreach (var pair in samples)
 				{
-					var value = pair.Value;
-					total += value;
+					total += pair.Value;
 				}
 				return total;
 			}
@@ -457,13 +456,12 @@ namespace GALMEDOR
 				{
 					samples.Remove(number);
 				}
-				samples.Add(number, (uint)proposed);
+				samples.Add(number, proposed);
 
 				uint total = 0;
 				foreach (var pair in samples)
 				{
-					var value = pair.Value;
-					total += value;
+					total += pair.Value;
 				}
 				return total;
 			}
@@ -555,7 +553,7 @@ namespace GALMEDOR
 						// stays queued per slot.
 						SelectedExportSlots.Add((byte)slot.Number, info);
 
-						ExportButton.IsEnabled = (SelectedExportSlots.Count == 0 ? false : true);
+						ExportButton.IsEnabled = SelectedExportSlots.Count != 0;
 
 						// Dropping onto an occupied slot will overwrite a loop on the device, so
 						// the warning is shown.
@@ -636,8 +634,8 @@ namespace GALMEDOR
 					slot.Field.Text = slot.DefaultName;
 					SelectedImportSlots.Remove((byte)slot.Number);
 				}
-				ImportButton.IsEnabled = (SelectedImportSlots.Count == 0 ? false : true);
-				EraseButton.IsEnabled = (SelectedImportSlots.Count == 0 ? false : true);
+				ImportButton.IsEnabled = SelectedImportSlots.Count != 0;
+				EraseButton.IsEnabled = SelectedImportSlots.Count != 0;
 			}
 			void NameEditingShouldBeginForSlot(Slot slot)
 			{
@@ -681,7 +679,7 @@ namespace GALMEDOR
 
 				SelectedExportSlots.Remove((byte)slot.Number);
 
-				ExportButton.IsEnabled = (SelectedExportSlots.Count == 0 ? false : true);
+				ExportButton.IsEnabled = SelectedExportSlots.Count != 0;
 
 				// The warning remains while any occupied slot still has an export queued.
 				bool all = true;
@@ -832,7 +830,7 @@ namespace GALMEDOR
 
 			CloseMenu();
 
-			int amount = (int)(isImport ? SelectedImportSlots.Count : SelectedExportSlots.Count);
+			int amount = isImport ? SelectedImportSlots.Count : SelectedExportSlots.Count;
 
 			Progress.Left = Left;
 			Progress.Top = Top;
