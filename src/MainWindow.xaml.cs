@@ -1059,48 +1059,48 @@ namespace GALMEDOR
 			var looper = GALMEDOR1440.Looper;
 			if (looper == null)
 				return;
-			var slots = SelectedImportSlots.AllItemsSorted;
-			if (slots == null)
+			var numbers = SelectedImportSlots.AllItemsSorted;
+			if (numbers == null)
 				return;
 
 			Shield.Visibility = Visibility.Visible;
 
 			// On completion every erased slot is cleared in both grids, and the device is asked
 			// for a fresh status.
-			looper.EraseLoops(slots, (accumulated) =>
+			looper.EraseLoops(numbers, (accumulated) =>
 			{
 				MainThreadContext.Send(delegate(Object state)
 				{
 					DeselectAll_Click(null, null);
-					foreach (var o in slots)
+					foreach (var number in numbers)
 					{
 						// Import and export slots share numbering, so the same 1-based index
 						// clears the matching slot in each grid.
-						var i = ImportSlots[o - 1];
-						if (i != null)
+						var slot = ImportSlots[number - 1];
+						if (slot != null)
 						{
-							i.Selected = false;
-							i.Occupied = false;
-							i.State = SlotState.Vacant;
-							i.CustomImportName = null;
-							i.Field.Text = "";
-							i.Samples = 0;
-							i.Bytes = 0;
-							i.AlignedBytes = 0;
+							slot.Selected = false;
+							slot.Occupied = false;
+							slot.State = SlotState.Vacant;
+							slot.CustomImportName = null;
+							slot.Field.Text = "";
+							slot.Samples = 0;
+							slot.Bytes = 0;
+							slot.AlignedBytes = 0;
 						}
 					}
-					foreach (var o in slots)
+					foreach (var number in numbers)
 					{
-						var i = ExportSlots[o - 1];
-						if (i != null)
+						var slot = ExportSlots[number - 1];
+						if (slot != null)
 						{
-							i.Selected = false;
-							i.Occupied = false;
-							i.State = SlotState.Vacant;
-							i.Field.Text = "";
-							i.Samples = 0;
-							i.Bytes = 0;
-							i.AlignedBytes = 0;
+							slot.Selected = false;
+							slot.Occupied = false;
+							slot.State = SlotState.Vacant;
+							slot.Field.Text = "";
+							slot.Samples = 0;
+							slot.Bytes = 0;
+							slot.AlignedBytes = 0;
 						}
 					}
 					GALMEDOR1440.Refresh();
